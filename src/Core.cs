@@ -22,6 +22,8 @@ using Il2Cppmadeinfairyland.forsakenfrontiers.actor.ai;
 using Il2Cppmadeinfairyland.forsakenfrontiers.actor.player;
 using Il2CppFishNet;
 
+[assembly: MelonInfo(typeof(MegaBugFixes.Core), "MegaBugFixes", "1.0.3")]
+
 namespace MegaBugFixes
 {
     // ============================================================ Core
