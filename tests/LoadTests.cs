@@ -48,7 +48,7 @@ public class LoadTests
         while (ticks.Count < 5)
         {
             saw.enabled = true;
-            Run(0.02f);
+            Run(0.01f);
             if (!saw.enabled) ticks.Add(Time.unscaledTime);
         }
         for (int i = 1; i < ticks.Count; i++) Assert.InRange(ticks[i] - ticks[i - 1], 0.39f, 0.43f);

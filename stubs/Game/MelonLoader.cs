@@ -110,7 +110,7 @@ namespace MelonLoader
             Mod.OnSceneWasLoaded(buildIndex, sceneName);
         }
 
-        public void Run(float seconds, float frame = 0.02f)
+        public void Run(float seconds, float frame = 1f / 64)
         {
             for (float t = 0; t < seconds; t += frame)
             {
