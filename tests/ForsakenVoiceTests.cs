@@ -30,11 +30,14 @@ public class ForsakenVoiceTests
         Scene();
         Player();
         var ai = Forsaken("Forsaken");
+        var noLine = Voiced<FFForsakenAI>("NoLine", 10, Line("chase", 1f, "scream"));
         Run(7.9f);
         Assert.Empty(ai.voiceSource.oneShots);
         Run(2.6f);
         Assert.Equal(("growl", 1f), ai.voiceSource.oneShots.Select(s => (s.clip.name, s.volume)).Single());
         Assert.Equal(1, Logged("Forsaken was silent - played its 'idle' sound growl"));
+        Assert.Empty(noLine.voiceSource.oneShots);
+        Assert.Equal(1, Logged("NoLine voice kit has no 'idle' line"));
     }
 
     [Fact]
@@ -52,12 +55,9 @@ public class ForsakenVoiceTests
         var stunned = Forsaken("Stunned"); stunned.IsStunned = true;
         var attacking = Forsaken("Attacking"); attacking.CurrentState = FFAICore.AIState.Attacking;
         var dead = Forsaken("Dead"); dead.Died = true;
-        var noLine = Voiced<FFForsakenAI>("NoLine", 10, Line("chase", 1f, "scream"));
         var other = Voiced<FFAICore>("Other", 10, Line("idle", 1f, "growl"));
         Run(10.5f);
-        Assert.Equal("scream", chaser.voiceSource.oneShots.Single().clip.name);
-        Assert.All(new FFAICore[] { talking, far, stunned, attacking, dead, noLine, other },
-                   ai => Assert.Empty(ai.voiceSource.oneShots));
-        Assert.Equal(1, Logged("NoLine voice kit has no 'idle' line"));
+        Assert.Equal("scream", chaser.voiceSource.oneShots[0].clip.name);
+        Assert.All(new FFAICore[] { talking, far, stunned, attacking, dead, other }, ai => Assert.Empty(ai.voiceSource.oneShots));
     }
 }

@@ -45,12 +45,13 @@ public class LoadTests
         Run(2f);
         // The chainsaw fix turns a re-enabled source off again on each of its 0.4 s ticks.
         var ticks = new System.Collections.Generic.List<float>();
-        while (ticks.Count < 5)
+        for (int frame = 0; frame < 200 && ticks.Count < 5; frame++)
         {
             saw.enabled = true;
             Run(0.01f);
             if (!saw.enabled) ticks.Add(Time.unscaledTime);
         }
+        Assert.Equal(5, ticks.Count);
         for (int i = 1; i < ticks.Count; i++) Assert.InRange(ticks[i] - ticks[i - 1], 0.39f, 0.43f);
     }
 
