@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using Il2CppSteamworks;
 using Il2Cppmadeinfairyland.forsakenfrontiers.actor;
 using Il2Cppmadeinfairyland.forsakenfrontiers.actor.player;
@@ -47,7 +48,11 @@ public class RankTests
         FFPlayer p;
         var ch = Ranked(12, out p);
         Assert.Equal(1, Logged("[RankWipes] remembered best rank: prestige 1000, level 20 (10 xp)"));
-        Assert.NotEmpty(Directory.GetFiles(Path.Combine(Folder, "Backups"), "PersistentData_*.fs"));
+        // The save is copied and the newest ten copies are kept.
+        var backups = Directory.GetFiles(Path.Combine(Folder, "Backups"), "PersistentData_*.fs");
+        Assert.Equal(10, backups.Length);
+        Assert.DoesNotContain(backups, b => b.EndsWith("2020-01-00_00-00-00.fs"));
+        Assert.Equal("save", File.ReadAllText(backups.Max()));
         Assert.StartsWith(_prestige + ";12;300;", File.ReadAllText(Path.Combine(Folder, "rank_" + Account + ".txt")));
 
         Wipe(ch, _prestige, 1);

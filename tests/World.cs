@@ -16,9 +16,11 @@ static class World
 
     static ModLoader Load()
     {
-        // A persistent save for the rank fix to back up at load.
+        // A persistent save for the rank fix to back up at load, beside ten older backups.
         File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(Dir, "PersistentData")).FullName,
             "fairy engine PersistentData.fs"), "save");
+        var backups = Directory.CreateDirectory(Path.Combine(Dir, "UserData", "MegaBugFixes", "Backups")).FullName;
+        for (int i = 0; i < 10; i++) File.WriteAllText(Path.Combine(backups, "PersistentData_2020-01-0" + i + "_00-00-00.fs"), "old");
         return new ModLoader(Path.Combine(AppContext.BaseDirectory, "MegaBugFixes.dll"), Dir);
     }
 
