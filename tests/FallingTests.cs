@@ -13,7 +13,7 @@ public class FallingTests
     static FFPlayer Standing(bool motor = true)
     {
         Scene();
-        Box(new Vector3(0, -0.5f, 0), new Vector3(20, 1, 20));
+        Floor();
         var p = Player();
         p.IsGrounded = true;
         if (motor) { _motor = p.gameObject.AddComponent<KinematicCharacterMotor>(); _motor.GroundingStatus.IsStableOnGround = true; }
@@ -66,7 +66,7 @@ public class FallingTests
     {
         var p = Standing();
         // A floor far below: the player does not fall onto nothing, but ends up 60 m under the map.
-        Box(new Vector3(50, -200, 0), new Vector3(20, 1, 20));
+        Floor(50, -200);
         Fall(p, 50, -60);
         Run(3f);
         Assert.Equal(0.4f, p.transform.position.y, 3);
@@ -109,7 +109,7 @@ public class FallingTests
         foreach (var set in new System.Action<Collider>[] { c => c.isTrigger = true, c => c.gameObject.layer = 2, c => c.gameObject.layer = 4 })
         {
             Scene();
-            var floor = Box(new Vector3(0, -0.5f, 0), new Vector3(20, 1, 20));
+            var floor = Floor();
             set(floor);
             p = Player();
             p.IsGrounded = true;

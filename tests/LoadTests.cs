@@ -81,7 +81,7 @@ public class LoadTests
     public void ASceneLoadResetsTheFixes()
     {
         Scene();
-        Box(new Vector3(0, -0.5f, 0), new Vector3(20, 1, 20));
+        Floor();
         var p = Player();
         p.gameObject.AddComponent<KinematicCharacterMotor>().GroundingStatus.IsStableOnGround = true;
         Run(1.5f);

@@ -9,11 +9,11 @@ public class VentressLagTests
 {
     static Collider _floor;
 
-    // A scene with a 40 m floor whose top is at y 0, and an AI of the given kind on it.
+    // A scene with a 20 m floor whose top is at y 0, and an AI of the given kind on it.
     static T OnFloor<T>() where T : FFAICore, new()
     {
         Scene();
-        _floor = Box(new Vector3(0, -0.5f, 0), new Vector3(40, 1, 40));
+        _floor = Floor();
         return Add<T>("AI");
     }
 

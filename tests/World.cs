@@ -49,10 +49,11 @@ static class World
         return p;
     }
 
-    public static Collider Box(Vector3 center, Vector3 size)
+    // A 20 m square floor whose top is at the given height.
+    public static Collider Floor(float x = 0, float top = 0)
     {
-        var c = Add<Collider>("Box", center.x, center.y, center.z);
-        c.size = size;
+        var c = Add<Collider>("Floor", x, top - 0.5f);
+        c.size = new Vector3(20, 1, 20);
         return c;
     }
 }
