@@ -15,9 +15,9 @@ namespace MelonLoader
     public class MelonInfoAttribute : Attribute
     {
         public readonly Type SystemType;
-        public readonly string Name, Version;
+        public readonly string Name;
 
-        public MelonInfoAttribute(Type type, string name, string version) { SystemType = type; Name = name; Version = version; }
+        public MelonInfoAttribute(Type type, string name, string version) { SystemType = type; Name = name; }
     }
 
     public class MelonLogger
@@ -52,7 +52,7 @@ namespace MelonLoader
 
     public class MelonPreferences_Entry
     {
-        public string Identifier, DisplayName;
+        public string Identifier;
     }
 
     public class MelonPreferences_Entry<T> : MelonPreferences_Entry
@@ -62,12 +62,12 @@ namespace MelonLoader
 
     public class MelonPreferences_Category
     {
-        public string Identifier, DisplayName;
+        public string Identifier;
         public readonly List<MelonPreferences_Entry> Entries = new List<MelonPreferences_Entry>();
 
         public MelonPreferences_Entry<T> CreateEntry<T>(string identifier, T default_value, string display_name)
         {
-            var e = new MelonPreferences_Entry<T> { Identifier = identifier, DisplayName = display_name, Value = default_value };
+            var e = new MelonPreferences_Entry<T> { Identifier = identifier, Value = default_value };
             Entries.Add(e);
             return e;
         }
@@ -79,7 +79,7 @@ namespace MelonLoader
 
         public static MelonPreferences_Category CreateCategory(string identifier, string display_name)
         {
-            var c = new MelonPreferences_Category { Identifier = identifier, DisplayName = display_name };
+            var c = new MelonPreferences_Category { Identifier = identifier };
             Categories.Add(c);
             return c;
         }

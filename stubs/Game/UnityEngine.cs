@@ -159,13 +159,13 @@ namespace UnityEngine
     public class Transform : Component
     {
         internal readonly List<Transform> children = new List<Transform>();
-        public Vector3 localPosition;
+        private Vector3 _local;
         public Transform parent { get; private set; }
 
         public Vector3 position
         {
-            get { return parent == null ? localPosition : parent.position + localPosition; }
-            set { localPosition = parent == null ? value : value - parent.position; }
+            get { return parent == null ? _local : parent.position + _local; }
+            set { _local = parent == null ? value : value - parent.position; }
         }
 
         public void SetParent(Transform p)
