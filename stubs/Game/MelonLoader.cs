@@ -119,7 +119,7 @@ namespace MelonLoader
                 Mod.OnUpdate();
                 GUI.Drawn.Clear();
                 Mod.OnGUI();
-                foreach (var text in GUI.Drawn.Where(d => !Notices.Contains(d)).ToList())
+                foreach (var text in GUI.Drawn.Where(d => !Notices.Contains(d)).Distinct().ToList())
                 {
                     Notices.Add(text);
                     Console.WriteLine("notice: " + text);
