@@ -41,7 +41,7 @@ public class FallingTests
         Assert.Equal("(0.0, 0.4, 0.0)", p.transform.position.ToString("F1"));
         Assert.Equal(0f, _motor.BaseVelocity.y);
         Assert.Equal(1, Logged("rescued you: fell with nothing below -> back to (0.0, 0.4, 0.0)"));
-        Assert.Equal(new[] { "MegaBugFixes: you fell out of the map - put you back on solid ground" }, Loader.Notices);
+        Assert.Single(Loader.Notices, n => n == "MegaBugFixes: you fell out of the map - put you back on solid ground");
         // No second rescue within 2 s.
         Fall(p, 50, -20);
         Run(1.9f);

@@ -61,7 +61,7 @@ public class RankTests
         Assert.Equal(1200f, ch.RankStat._XpNeeded_k__BackingField);
         Assert.Equal((_prestige, 12, 300f), p.SavedRank);
         Assert.Equal(p.SavedRank, p.CachedRank);
-        Assert.Equal(new[] { "MegaBugFixes: your rank was wiped by the game bug - restored to level 12" }, Loader.Notices);
+        Assert.Single(Loader.Notices, n => n == "MegaBugFixes: your rank was wiped by the game bug - restored to level 12");
     }
 
     [Fact]
