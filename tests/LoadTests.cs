@@ -9,9 +9,12 @@ using static World;
 
 public class LoadTests
 {
-    static AudioSource Saw(FFAICore owner, string name)
+    // A running source under a dead Butcher.
+    static AudioSource Saw(string name)
     {
-        var s = Add<AudioSource>(name, parent: owner);
+        var butcher = Add<FFButcherAI>("Butcher");
+        butcher.Died = true;
+        var s = Add<AudioSource>(name, parent: butcher);
         s.isPlaying = true;
         return s;
     }
@@ -25,9 +28,7 @@ public class LoadTests
         Assert.Equal(9, cat.Entries.Count);
         Assert.All(cat.Entries, e => Assert.True(((MelonPreferences_Entry<bool>)e).Value));
 
-        var butcher = Add<FFButcherAI>("Butcher");
-        butcher.Died = true;
-        var saw = Saw(butcher, "Chainsaw");
+        var saw = Saw("Chainsaw");
         Switch("FixDeadButcherChainsaw").Value = false;
         try { Run(3f); Assert.True(saw.isPlaying); }
         finally { Switch("FixDeadButcherChainsaw").Value = true; }
@@ -39,9 +40,7 @@ public class LoadTests
     public void EachFixTicksAtItsOwnInterval()
     {
         Scene();
-        var butcher = Add<FFButcherAI>("Butcher");
-        butcher.Died = true;
-        var saw = Saw(butcher, "Chainsaw");
+        var saw = Saw("Chainsaw");
         Run(2f);
         // The chainsaw fix turns a re-enabled source off again on each of its 0.4 s ticks.
         var ticks = new System.Collections.Generic.List<float>();
@@ -59,10 +58,8 @@ public class LoadTests
     public void AThrowingTickIsLoggedFiveTimesAndDoesNotStopTheOthers()
     {
         Scene();
-        var butcher = Add<FFButcherAI>("Butcher");
-        butcher.Died = true;
         // A looping clip without a name makes the chainsaw fix's tick throw.
-        var engine = Saw(butcher, "Engine");
+        var engine = Saw("Engine");
         engine.loop = true;
         engine.clip = new AudioClip();
         var stunned = Add<FFAICore>("Stunned");
