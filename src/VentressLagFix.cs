@@ -56,17 +56,18 @@ namespace MegaBugFixes
 
         /// <summary>
         /// The position is stored rounded to whole units, so nearby targets share an entry: (3.4,
-        /// 0.6, -2.2) becomes (3, 1, -2).
+        /// 0.6, -2.2) becomes (3, 1, -2). D and N hold a query's distance and integer arguments.
         /// </summary>
         private struct Key : IEquatable<Key>
         {
-            public int Ai, M, X, Y, Z;
-            public bool Equals(Key o) { return Ai == o.Ai && M == o.M && X == o.X && Y == o.Y && Z == o.Z; }
+            public int Ai, M, X, Y, Z, N;
+            public float D;
+            public bool Equals(Key o) { return Ai == o.Ai && M == o.M && X == o.X && Y == o.Y && Z == o.Z && N == o.N && D == o.D; }
             public override bool Equals(object o) { return o is Key && Equals((Key)o); }
             /// <summary>
-            /// Mixes the same five fields that Equals compares, so equal keys always hash alike.
+            /// Mixes the same seven fields that Equals compares, so equal keys always hash alike.
             /// </summary>
-            public override int GetHashCode() { return ((((Ai * 31 + M) * 31 + X) * 31 + Y) * 31 + Z); }
+            public override int GetHashCode() { return ((((((Ai * 31 + M) * 31 + X) * 31 + Y) * 31 + Z) * 31 + N) * 31 + D.GetHashCode()); }
         }
         /// <summary>
         /// Until is the expiry time; B holds a bool answer, V the position from
@@ -98,9 +99,11 @@ namespace MegaBugFixes
         /// m is the query kind, 1 to 6, so different queries on the same target never share an
         /// entry.
         /// </summary>
-        private static Key K(UnityEngine.Object ai, int m, UnityEngine.Vector3 p)
+        private static Key K(UnityEngine.Object ai, int m, UnityEngine.Vector3 p, float d = 0f, int n = 0)
         {
             Key x = new Key();
+            x.D = d;
+            x.N = n;
             x.Ai = Core.Id(ai);
             x.M = m;
             x.X = Mathf.RoundToInt(p.x);
@@ -212,49 +215,49 @@ namespace MegaBugFixes
         }
 
         /// <summary>
-        /// maxDistance is not in the key, so calls for the same rounded target with different
-        /// distances get the same answer while the entry is fresh.
+        /// maxDistance is in the key, so calls for the same rounded target with different
+        /// distances each get their own answer.
         /// </summary>
         private static bool NavPre(FairyAICore __instance, UnityEngine.Vector3 targetPosition, float maxDistance, ref bool __result, out long __state)
         {
             __state = 0L;
             if (!Core.PVentress.Value || !IsVentress(__instance)) return true;
             Entry e;
-            if (Hit(K(__instance, 2, targetPosition), out e))
+            if (Hit(K(__instance, 2, targetPosition, maxDistance), out e))
             {
                 __result = e.B; Saved("IsLocationNavigable"); return false;
             }
             __state = Start();
             return true;
         }
-        private static void NavPost(FairyAICore __instance, UnityEngine.Vector3 targetPosition, bool __result, long __state)
+        private static void NavPost(FairyAICore __instance, UnityEngine.Vector3 targetPosition, float maxDistance, bool __result, long __state)
         {
             if (__state == 0L) return;
             Stop("IsLocationNavigable", __state);
-            Put(K(__instance, 2, targetPosition), new Entry { Until = Time.time + PathCache, B = __result });
+            Put(K(__instance, 2, targetPosition, maxDistance), new Entry { Until = Time.time + PathCache, B = __result });
         }
 
         /// <summary>
-        /// Only the target is keyed; the other arguments of sv_HasValidPath don't reach this
-        /// handler or the key.
+        /// The distance and integer arguments of sv_HasValidPath, taken by position as __1 and
+        /// __2, are keyed with the target.
         /// </summary>
-        private static bool ValidPre(FairyAICore __instance, UnityEngine.Vector3 targetPosition, ref bool __result, out long __state)
+        private static bool ValidPre(FairyAICore __instance, UnityEngine.Vector3 targetPosition, float __1, int __2, ref bool __result, out long __state)
         {
             __state = 0L;
             if (!Core.PVentress.Value || !IsVentress(__instance)) return true;
             Entry e;
-            if (Hit(K(__instance, 3, targetPosition), out e))
+            if (Hit(K(__instance, 3, targetPosition, __1, __2), out e))
             {
                 __result = e.B; Saved("sv_HasValidPath"); return false;
             }
             __state = Start();
             return true;
         }
-        private static void ValidPost(FairyAICore __instance, UnityEngine.Vector3 targetPosition, bool __result, long __state)
+        private static void ValidPost(FairyAICore __instance, UnityEngine.Vector3 targetPosition, float __1, int __2, bool __result, long __state)
         {
             if (__state == 0L) return;
             Stop("sv_HasValidPath", __state);
-            Put(K(__instance, 3, targetPosition), new Entry { Until = Time.time + PathCache, B = __result });
+            Put(K(__instance, 3, targetPosition, __1, __2), new Entry { Until = Time.time + PathCache, B = __result });
         }
 
         private static bool ClosestPre(FairyAICore __instance, UnityEngine.Vector3 targetPosition, ref UnityEngine.Vector3 result, ref bool __result, out long __state)
@@ -324,12 +327,12 @@ namespace MegaBugFixes
             if (__result != null) Put(K(__instance, 5, nearPos), new Entry { Until = Time.time + VentCache, Vent = __result });
         }
 
-        private static bool VentElPre(FFVentressAI __instance, UnityEngine.Vector3 nearPos, ref FFVent __result, out long __state)
+        private static bool VentElPre(FFVentressAI __instance, UnityEngine.Vector3 nearPos, float __1, ref FFVent __result, out long __state)
         {
             __state = 0L;
             if (!Core.PVentress.Value) return true;
             Entry e;
-            if (Hit(K(__instance, 6, nearPos), out e) && e.Vent != null)
+            if (Hit(K(__instance, 6, nearPos, __1), out e) && e.Vent != null)
             {
                 __result = e.Vent; Saved("FindNearestVentByElevation"); return false;
             }
@@ -337,13 +340,13 @@ namespace MegaBugFixes
             return true;
         }
 
-        private static void VentElPost(FFVentressAI __instance, UnityEngine.Vector3 nearPos, FFVent __result, long __state)
+        private static void VentElPost(FFVentressAI __instance, UnityEngine.Vector3 nearPos, float __1, FFVent __result, long __state)
         {
             if (__state == 0L) return;
             Stop("FindNearestVentByElevation", __state);
             // Same as VentPost, under kind 6 so results by elevation stay apart from plain
-            // nearest-vent results.
-            if (__result != null) Put(K(__instance, 6, nearPos), new Entry { Until = Time.time + VentCache, Vent = __result });
+            // nearest-vent results, and keyed with the elevation argument __1.
+            if (__result != null) Put(K(__instance, 6, nearPos, __1), new Entry { Until = Time.time + VentCache, Vent = __result });
         }
 
         private static void TickPre(out long __state) { __state = Start(); }

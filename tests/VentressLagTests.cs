@@ -38,6 +38,7 @@ public class VentressLagTests
         var other = Add<FFAICore>("Other");
         Vector3 p = V(0, 0, 0), at = V(5, 1, 5);
         Assert.True(v.IsLocationNavigable(at, 20) && v.sv_HasValidPath(at, 30, 0) && v.FindClosestNavigablePosition(at, ref p));
+        Assert.False(v.IsLocationNavigable(at, 0.5f) || v.sv_HasValidPath(at, 5, 0));
         Assert.True(other.HasCompletePathTo(at));
         _floor.enabled = false;
         Vector3 q = V(9, 9, 9);
@@ -70,6 +71,7 @@ public class VentressLagTests
         Run(1.4f);
         Assert.Same(far, v.FindNearestVent(V(0, 0, 0)));
         Assert.Same(far, v.FindNearestVentByElevation(V(0, 0, 0), 2));
+        Assert.Same(near, v.FindNearestVentByElevation(V(0, 0, 0), 3));
         Run(0.2f);
         Assert.Same(near, v.FindNearestVent(V(0, 0, 0)));
 
