@@ -5,6 +5,7 @@
  * about three seconds does it reset the nearby state and re-add each enemy. _readded and _wrongFor
  * carry over between ticks, and OnScene clears them on each scene load.
  */
+using System.Collections.Generic;
 using UnityEngine;
 using Il2Cppmadeinfairyland.forsakenfrontiers.actor;
 using Il2Cppmadeinfairyland.forsakenfrontiers.actor.ai;
@@ -24,7 +25,7 @@ namespace MegaBugFixes
         /// Counts how many times each enemy, keyed by Core.Id, has been re-added. At 3, that enemy
         /// is left out of the inside list for the rest of the scene.
         /// </summary>
-        private readonly System.Collections.Generic.Dictionary<int, int> _readded = new System.Collections.Generic.Dictionary<int, int>();
+        private readonly Dictionary<int, int> _readded = new Dictionary<int, int>();
         /// <summary>
         /// Seconds the count has been too low. It grows by Interval on each tick rather than by
         /// measured time.
@@ -51,7 +52,7 @@ namespace MegaBugFixes
             if (zone == null || !zone.enabled || !fear.gameObject.activeInHierarchy) return;
 
             // Which enemies really are inside the zone, right now?
-            var inside = new System.Collections.Generic.List<FFAICore>();
+            var inside = new List<FFAICore>();
             foreach (var ai in Core.Enemies())
             {
                 try

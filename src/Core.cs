@@ -10,6 +10,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using MelonLoader;
 using Il2CppInterop.Runtime;
 using HarmonyLib;
@@ -248,7 +249,7 @@ namespace MegaBugFixes
         // Patch every method named `name` declared directly in `baseType` or in any
         // class in the same assembly that derives from it.
         public static int PatchAll(Harmony h, Type baseType, string name,
-                                   System.Reflection.MethodInfo prefix, System.Reflection.MethodInfo postfix = null)
+                                   MethodInfo prefix, MethodInfo postfix = null)
         {
             int n = 0;
             // IsAssignableFrom also matches baseType itself. ToList reads every type before any
@@ -257,8 +258,8 @@ namespace MegaBugFixes
             {
                 // DeclaredOnly keeps an inherited method from being patched again through each
                 // subclass. Every overload with the given name is patched.
-                foreach (var m in t.GetMethods(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public
-                                               | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly))
+                foreach (var m in t.GetMethods(BindingFlags.Instance | BindingFlags.Public
+                                               | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
                     if (m.Name != name) continue;
                     try

@@ -6,6 +6,7 @@
  * is written the way it accepts. _deadSince and _handled are keyed by Core.Id, and both are
  * cleared for living enemies and on scene load.
  */
+using System.Collections.Generic;
 using UnityEngine;
 using Il2Cppmadeinfairyland.fairyengine.actor;
 using Il2Cppmadeinfairyland.forsakenfrontiers.actor.ai;
@@ -22,13 +23,13 @@ namespace MegaBugFixes
         /// <summary>
         /// Time.time when each enemy was first seen dead.
         /// </summary>
-        private static readonly System.Collections.Generic.Dictionary<int, float> _deadSince =
-            new System.Collections.Generic.Dictionary<int, float>();
+        private static readonly Dictionary<int, float> _deadSince =
+            new Dictionary<int, float>();
         /// <summary>
         /// Ids already dealt with or given up on, so the fix runs at most once per death.
         /// </summary>
-        private static readonly System.Collections.Generic.HashSet<int> _handled =
-            new System.Collections.Generic.HashSet<int>();
+        private static readonly HashSet<int> _handled =
+            new HashSet<int>();
 
         public override string Name { get { return "DeadKickPose"; } }
         public override bool Enabled { get { return Core.PDeadPose.Value; } }

@@ -58,7 +58,7 @@ namespace MegaBugFixes
         /// </summary>
         static long Key(int ai, int pl) { return ((long)ai << 32) ^ (uint)pl; }
 
-        public override void Init(HarmonyLib.Harmony h)
+        public override void Init(Harmony h)
         {
             var d = typeof(HidingFix);
 

@@ -60,7 +60,7 @@ namespace MegaBugFixes
         static bool _restoring;
 
         static string Dir { get { return Path.Combine(MelonEnvironment.UserDataDirectory, "MegaBugFixes"); } }
-        public override void Init(HarmonyLib.Harmony h)
+        public override void Init(Harmony h)
         {
             BackupPersistentSave();
 

@@ -37,13 +37,13 @@ namespace MegaBugFixes
         /// One cache shared by all six query kinds, told apart by Key.M; expired entries stay until
         /// a size limit clears the whole map.
         /// </summary>
-        private static readonly System.Collections.Generic.Dictionary<Key, Entry> _cache = new System.Collections.Generic.Dictionary<Key, Entry>();
+        private static readonly Dictionary<Key, Entry> _cache = new Dictionary<Key, Entry>();
         // Per-scene Ventress check, keyed by instance id.
-        private static readonly System.Collections.Generic.Dictionary<int, bool> _isVentress = new System.Collections.Generic.Dictionary<int, bool>();
+        private static readonly Dictionary<int, bool> _isVentress = new Dictionary<int, bool>();
         /// <summary>
         /// Earliest Time.time at which each AI id may replan again.
         /// </summary>
-        private static readonly System.Collections.Generic.Dictionary<int, float> _nextReplan = new System.Collections.Generic.Dictionary<int, float>();
+        private static readonly Dictionary<int, float> _nextReplan = new Dictionary<int, float>();
 
         /// <summary>
         /// Per-name statistics for the current interval: _ms holds total milliseconds of calls that
@@ -74,7 +74,7 @@ namespace MegaBugFixes
         /// FindClosestNavigablePosition and Vent a vent answer, and fields a query kind doesn't use
         /// stay default.
         /// </summary>
-        private class Entry { public float Until; public bool B; public UnityEngine.Vector3 V; public FFVent Vent; }
+        private class Entry { public float Until; public bool B; public Vector3 V; public FFVent Vent; }
 
         public override float Interval { get { return 15f; } }
         public override bool Enabled { get { return Core.PVentress.Value; } }
@@ -99,7 +99,7 @@ namespace MegaBugFixes
         /// m is the query kind, 1 to 6, so different queries on the same target never share an
         /// entry.
         /// </summary>
-        private static Key K(UnityEngine.Object ai, int m, UnityEngine.Vector3 p, float d = 0f, int n = 0)
+        private static Key K(UnityEngine.Object ai, int m, Vector3 p, float d = 0f, int n = 0)
         {
             Key x = new Key();
             x.D = d;
@@ -118,7 +118,7 @@ namespace MegaBugFixes
         /// </summary>
         private static bool Hit(Key k, out Entry e)
         {
-            return _cache.TryGetValue(k, out e) && UnityEngine.Time.time < e.Until;
+            return _cache.TryGetValue(k, out e) && Time.time < e.Until;
         }
 
         private static void Put(Key k, Entry e)
@@ -129,13 +129,13 @@ namespace MegaBugFixes
             _cache[k] = e;
         }
 
-        private static long Start() { return System.Diagnostics.Stopwatch.GetTimestamp(); }
+        private static long Start() { return Stopwatch.GetTimestamp(); }
         private static void Stop(string name, long t0)
         {
             // A zero start means the prefix did not time this call, so nothing is recorded.
             if (t0 == 0L) return;
             // Ticks to milliseconds: 20,000 ticks at a frequency of 10,000,000 give 2 ms.
-            double ms = (System.Diagnostics.Stopwatch.GetTimestamp() - t0) * 1000.0 / System.Diagnostics.Stopwatch.Frequency;
+            double ms = (Stopwatch.GetTimestamp() - t0) * 1000.0 / Stopwatch.Frequency;
             // A name not yet seen leaves cur at 0, so its first call starts the sum.
             double cur; _ms.TryGetValue(name, out cur);
             _ms[name] = cur + ms;
@@ -172,15 +172,15 @@ namespace MegaBugFixes
             Type AiCore = typeof(FairyAICore);
             Type Ven = typeof(FFVentressAI);
 
-            P(AiCore.GetMethod("HasCompletePathTo", targetFlags, null, new[] { typeof(UnityEngine.Vector3) }, null), "PathPre", "PathPost");
-            P(AiCore.GetMethod("IsLocationNavigable", targetFlags, null, new[] { typeof(UnityEngine.Vector3), typeof(float) }, null), "NavPre", "NavPost");
-            P(AiCore.GetMethod("sv_HasValidPath", targetFlags, null, new[] { typeof(UnityEngine.Vector3), typeof(float), typeof(int) }, null), "ValidPre", "ValidPost");
+            P(AiCore.GetMethod("HasCompletePathTo", targetFlags, null, new[] { typeof(Vector3) }, null), "PathPre", "PathPost");
+            P(AiCore.GetMethod("IsLocationNavigable", targetFlags, null, new[] { typeof(Vector3), typeof(float) }, null), "NavPre", "NavPost");
+            P(AiCore.GetMethod("sv_HasValidPath", targetFlags, null, new[] { typeof(Vector3), typeof(float), typeof(int) }, null), "ValidPre", "ValidPost");
             // The second parameter is by reference, hence MakeByRefType; the handlers take it as
             // ref result.
-            P(AiCore.GetMethod("FindClosestNavigablePosition", targetFlags, null, new[] { typeof(UnityEngine.Vector3), typeof(UnityEngine.Vector3).MakeByRefType() }, null), "ClosestPre", "ClosestPost");
+            P(AiCore.GetMethod("FindClosestNavigablePosition", targetFlags, null, new[] { typeof(Vector3), typeof(Vector3).MakeByRefType() }, null), "ClosestPre", "ClosestPost");
             P(AiCore.GetMethod("sv_SetWaypointToNonNavigableTarget", targetFlags, null, Type.EmptyTypes, null), "ReplanPre", "ReplanPost");
-            P(Ven.GetMethod("FindNearestVent", targetFlags, null, new[] { typeof(UnityEngine.Vector3) }, null), "VentPre", "VentPost");
-            P(Ven.GetMethod("FindNearestVentByElevation", targetFlags, null, new[] { typeof(UnityEngine.Vector3), typeof(float) }, null), "VentElPre", "VentElPost");
+            P(Ven.GetMethod("FindNearestVent", targetFlags, null, new[] { typeof(Vector3) }, null), "VentPre", "VentPost");
+            P(Ven.GetMethod("FindNearestVentByElevation", targetFlags, null, new[] { typeof(Vector3), typeof(float) }, null), "VentElPre", "VentElPost");
 
             // Both tick methods share one prefix and are only timed, never skipped; their names
             // end in "(total)", which is what Tick sums.
@@ -193,7 +193,7 @@ namespace MegaBugFixes
         /// Returning false skips the original and keeps __result from memory. Harmony still runs
         /// the postfix then, and __state stays 0, so the postfix neither times nor stores again.
         /// </summary>
-        private static bool PathPre(FairyAICore __instance, UnityEngine.Vector3 targetPosition, ref bool __result, out long __state)
+        private static bool PathPre(FairyAICore __instance, Vector3 targetPosition, ref bool __result, out long __state)
         {
             __state = 0L;
             if (!Core.PVentress.Value || !IsVentress(__instance)) return true;
@@ -205,7 +205,7 @@ namespace MegaBugFixes
             __state = Start();
             return true;
         }
-        private static void PathPost(FairyAICore __instance, UnityEngine.Vector3 targetPosition, bool __result, long __state)
+        private static void PathPost(FairyAICore __instance, Vector3 targetPosition, bool __result, long __state)
         {
             if (__state == 0L) return;
             Stop("HasCompletePathTo", __state);
@@ -218,7 +218,7 @@ namespace MegaBugFixes
         /// maxDistance is in the key, so calls for the same rounded target with different
         /// distances each get their own answer.
         /// </summary>
-        private static bool NavPre(FairyAICore __instance, UnityEngine.Vector3 targetPosition, float maxDistance, ref bool __result, out long __state)
+        private static bool NavPre(FairyAICore __instance, Vector3 targetPosition, float maxDistance, ref bool __result, out long __state)
         {
             __state = 0L;
             if (!Core.PVentress.Value || !IsVentress(__instance)) return true;
@@ -230,7 +230,7 @@ namespace MegaBugFixes
             __state = Start();
             return true;
         }
-        private static void NavPost(FairyAICore __instance, UnityEngine.Vector3 targetPosition, float maxDistance, bool __result, long __state)
+        private static void NavPost(FairyAICore __instance, Vector3 targetPosition, float maxDistance, bool __result, long __state)
         {
             if (__state == 0L) return;
             Stop("IsLocationNavigable", __state);
@@ -241,7 +241,7 @@ namespace MegaBugFixes
         /// The distance and integer arguments of sv_HasValidPath, taken by position as __1 and
         /// __2, are keyed with the target.
         /// </summary>
-        private static bool ValidPre(FairyAICore __instance, UnityEngine.Vector3 targetPosition, float __1, int __2, ref bool __result, out long __state)
+        private static bool ValidPre(FairyAICore __instance, Vector3 targetPosition, float __1, int __2, ref bool __result, out long __state)
         {
             __state = 0L;
             if (!Core.PVentress.Value || !IsVentress(__instance)) return true;
@@ -253,14 +253,14 @@ namespace MegaBugFixes
             __state = Start();
             return true;
         }
-        private static void ValidPost(FairyAICore __instance, UnityEngine.Vector3 targetPosition, float __1, int __2, bool __result, long __state)
+        private static void ValidPost(FairyAICore __instance, Vector3 targetPosition, float __1, int __2, bool __result, long __state)
         {
             if (__state == 0L) return;
             Stop("sv_HasValidPath", __state);
             Put(K(__instance, 3, targetPosition, __1, __2), new Entry { Until = Time.time + PathCache, B = __result });
         }
 
-        private static bool ClosestPre(FairyAICore __instance, UnityEngine.Vector3 targetPosition, ref UnityEngine.Vector3 result, ref bool __result, out long __state)
+        private static bool ClosestPre(FairyAICore __instance, Vector3 targetPosition, ref Vector3 result, ref bool __result, out long __state)
         {
             __state = 0L;
             if (!Core.PVentress.Value || !IsVentress(__instance)) return true;
@@ -273,7 +273,7 @@ namespace MegaBugFixes
             __state = Start();
             return true;
         }
-        private static void ClosestPost(FairyAICore __instance, UnityEngine.Vector3 targetPosition, ref UnityEngine.Vector3 result, bool __result, long __state)
+        private static void ClosestPost(FairyAICore __instance, Vector3 targetPosition, ref Vector3 result, bool __result, long __state)
         {
             if (__state == 0L) return;
             Stop("FindClosestNavigablePosition", __state);
@@ -305,7 +305,7 @@ namespace MegaBugFixes
         /// <summary>
         /// No IsVentress check here, since only FFVentressAI has this method.
         /// </summary>
-        private static bool VentPre(FFVentressAI __instance, UnityEngine.Vector3 nearPos, ref FFVent __result, out long __state)
+        private static bool VentPre(FFVentressAI __instance, Vector3 nearPos, ref FFVent __result, out long __state)
         {
             __state = 0L;
             if (!Core.PVentress.Value) return true;
@@ -318,7 +318,7 @@ namespace MegaBugFixes
             return true;
         }
 
-        private static void VentPost(FFVentressAI __instance, UnityEngine.Vector3 nearPos, FFVent __result, long __state)
+        private static void VentPost(FFVentressAI __instance, Vector3 nearPos, FFVent __result, long __state)
         {
             if (__state == 0L) return;
             Stop("FindNearestVent", __state);
@@ -327,7 +327,7 @@ namespace MegaBugFixes
             if (__result != null) Put(K(__instance, 5, nearPos), new Entry { Until = Time.time + VentCache, Vent = __result });
         }
 
-        private static bool VentElPre(FFVentressAI __instance, UnityEngine.Vector3 nearPos, float __1, ref FFVent __result, out long __state)
+        private static bool VentElPre(FFVentressAI __instance, Vector3 nearPos, float __1, ref FFVent __result, out long __state)
         {
             __state = 0L;
             if (!Core.PVentress.Value) return true;
@@ -340,7 +340,7 @@ namespace MegaBugFixes
             return true;
         }
 
-        private static void VentElPost(FFVentressAI __instance, UnityEngine.Vector3 nearPos, float __1, FFVent __result, long __state)
+        private static void VentElPost(FFVentressAI __instance, Vector3 nearPos, float __1, FFVent __result, long __state)
         {
             if (__state == 0L) return;
             Stop("FindNearestVentByElevation", __state);
