@@ -55,7 +55,7 @@ namespace MegaBugFixes
         public override void Tick()
         {
             var me = Core.LocalPlayer;
-            Vector3 me_pos = Camera.main != null ? Camera.main.transform.position
+            Vector3 listenerPos = Camera.main != null ? Camera.main.transform.position
                            : (me != null ? me.transform.position : Vector3.zero);
 
             float now = Time.time;
@@ -85,7 +85,7 @@ namespace MegaBugFixes
                     if (src.isPlaying) { st.LastHeard = now; continue; }
 
                     // Only hold its voice for you if you were actually close enough to hear it.
-                    if ((ai.transform.position - me_pos).sqrMagnitude > HearRange * HearRange) { continue; }
+                    if ((ai.transform.position - listenerPos).sqrMagnitude > HearRange * HearRange) { continue; }
                     // Never interrupt an attack that has actually started.
                     if (ai.CurrentState == FFAICore.AIState.Attacking) { continue; }
 

@@ -164,13 +164,13 @@ namespace MegaBugFixes
         static bool LooksWiped(Rank now, Rank best)
         {
             bool lower = Cmp(now, best) < 0;
-            bool badge = now.P < best.P;
-            bool tiny  = best.L - now.L >= 2;
+            bool lostPrestige = now.P < best.P;
+            bool bigDrop = best.L - now.L >= 2;
             bool recruit = now.P == best.P && now.L <= 1;
             // A drop must be strictly lower overall and also match one of the rules. With a best
             // of prestige 1, level 10, a drop to level 9 is kept and a drop to level 8 is
             // restored. At level 1 any XP loss counts, since the recruit rule ignores XP.
-            return lower && (badge || recruit || tiny);
+            return lower && (lostPrestige || recruit || bigDrop);
         }
 
         static FFCharacter Character(FFPlayer p)

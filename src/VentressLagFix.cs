@@ -99,7 +99,7 @@ namespace MegaBugFixes
         /// m is the query kind, 1 to 6, so different queries on the same target never share an
         /// entry.
         /// </summary>
-        private static Key K(UnityEngine.Object ai, int m, Vector3 p, float d = 0f, int n = 0)
+        private static Key KeyFor(UnityEngine.Object ai, int m, Vector3 p, float d = 0f, int n = 0)
         {
             Key x = new Key();
             x.D = d;
@@ -158,34 +158,34 @@ namespace MegaBugFixes
             int n = 0;
             BindingFlags targetFlags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
             // Handlers are found by name among this class's static non-public methods, so the
-            // strings passed to P must match the methods below.
-            MethodInfo M(string f) { return T.GetMethod(f, BindingFlags.Static | BindingFlags.NonPublic); }
-            void P(MethodBase target, string pre, string post)
+            // strings passed to Patch must match the methods below.
+            MethodInfo Handler(string f) { return T.GetMethod(f, BindingFlags.Static | BindingFlags.NonPublic); }
+            void Patch(MethodBase target, string pre, string post)
             {
                 if (target == null) { Core.Log("[VentressLag] method not found for " + pre); return; }
                 // A failed patch is logged with its innermost exception message and does not stop
                 // the others.
-                try { h.Patch(target, prefix: new HarmonyMethod(M(pre)), postfix: new HarmonyMethod(M(post))); n++; }
+                try { h.Patch(target, prefix: new HarmonyMethod(Handler(pre)), postfix: new HarmonyMethod(Handler(post))); n++; }
                 catch (Exception e) { Core.Log("[VentressLag] could not patch " + target.Name + ": " + e.GetBaseException().Message); }
             }
 
             Type AiCore = typeof(FairyAICore);
             Type Ven = typeof(FFVentressAI);
 
-            P(AiCore.GetMethod("HasCompletePathTo", targetFlags, null, new[] { typeof(Vector3) }, null), "PathPre", "PathPost");
-            P(AiCore.GetMethod("IsLocationNavigable", targetFlags, null, new[] { typeof(Vector3), typeof(float) }, null), "NavPre", "NavPost");
-            P(AiCore.GetMethod("sv_HasValidPath", targetFlags, null, new[] { typeof(Vector3), typeof(float), typeof(int) }, null), "ValidPre", "ValidPost");
+            Patch(AiCore.GetMethod("HasCompletePathTo", targetFlags, null, new[] { typeof(Vector3) }, null), "PathPre", "PathPost");
+            Patch(AiCore.GetMethod("IsLocationNavigable", targetFlags, null, new[] { typeof(Vector3), typeof(float) }, null), "NavPre", "NavPost");
+            Patch(AiCore.GetMethod("sv_HasValidPath", targetFlags, null, new[] { typeof(Vector3), typeof(float), typeof(int) }, null), "ValidPre", "ValidPost");
             // The second parameter is by reference, hence MakeByRefType; the handlers take it as
             // ref result.
-            P(AiCore.GetMethod("FindClosestNavigablePosition", targetFlags, null, new[] { typeof(Vector3), typeof(Vector3).MakeByRefType() }, null), "ClosestPre", "ClosestPost");
-            P(AiCore.GetMethod("sv_SetWaypointToNonNavigableTarget", targetFlags, null, Type.EmptyTypes, null), "ReplanPre", "ReplanPost");
-            P(Ven.GetMethod("FindNearestVent", targetFlags, null, new[] { typeof(Vector3) }, null), "VentPre", "VentPost");
-            P(Ven.GetMethod("FindNearestVentByElevation", targetFlags, null, new[] { typeof(Vector3), typeof(float) }, null), "VentElPre", "VentElPost");
+            Patch(AiCore.GetMethod("FindClosestNavigablePosition", targetFlags, null, new[] { typeof(Vector3), typeof(Vector3).MakeByRefType() }, null), "ClosestPre", "ClosestPost");
+            Patch(AiCore.GetMethod("sv_SetWaypointToNonNavigableTarget", targetFlags, null, Type.EmptyTypes, null), "ReplanPre", "ReplanPost");
+            Patch(Ven.GetMethod("FindNearestVent", targetFlags, null, new[] { typeof(Vector3) }, null), "VentPre", "VentPost");
+            Patch(Ven.GetMethod("FindNearestVentByElevation", targetFlags, null, new[] { typeof(Vector3), typeof(float) }, null), "VentElPre", "VentElPost");
 
             // Both tick methods share one prefix and are only timed, never skipped; their names
             // end in "(total)", which is what Tick sums.
-            P(Ven.GetMethod("sv_AITick", targetFlags, null, Type.EmptyTypes, null), "TickPre", "AiTickPost");
-            P(Ven.GetMethod("ActorTick", targetFlags, null, Type.EmptyTypes, null), "TickPre", "ActorTickPost");
+            Patch(Ven.GetMethod("sv_AITick", targetFlags, null, Type.EmptyTypes, null), "TickPre", "AiTickPost");
+            Patch(Ven.GetMethod("ActorTick", targetFlags, null, Type.EmptyTypes, null), "TickPre", "ActorTickPost");
             Core.Log("[VentressLag] patched " + n + " methods");
         }
 
@@ -198,7 +198,7 @@ namespace MegaBugFixes
             __state = 0L;
             if (!Core.PVentress.Value || !IsVentress(__instance)) return true;
             Entry e;
-            if (Hit(K(__instance, 1, targetPosition), out e))
+            if (Hit(KeyFor(__instance, 1, targetPosition), out e))
             {
                 __result = e.B; Saved("HasCompletePathTo"); return false;
             }
@@ -211,7 +211,7 @@ namespace MegaBugFixes
             Stop("HasCompletePathTo", __state);
             // The key is rebuilt from the same inputs as in the prefix, so it matches the entry
             // the prefix looks up.
-            Put(K(__instance, 1, targetPosition), new Entry { Until = Time.time + PathCache, B = __result });
+            Put(KeyFor(__instance, 1, targetPosition), new Entry { Until = Time.time + PathCache, B = __result });
         }
 
         /// <summary>
@@ -223,7 +223,7 @@ namespace MegaBugFixes
             __state = 0L;
             if (!Core.PVentress.Value || !IsVentress(__instance)) return true;
             Entry e;
-            if (Hit(K(__instance, 2, targetPosition, maxDistance), out e))
+            if (Hit(KeyFor(__instance, 2, targetPosition, maxDistance), out e))
             {
                 __result = e.B; Saved("IsLocationNavigable"); return false;
             }
@@ -234,7 +234,7 @@ namespace MegaBugFixes
         {
             if (__state == 0L) return;
             Stop("IsLocationNavigable", __state);
-            Put(K(__instance, 2, targetPosition, maxDistance), new Entry { Until = Time.time + PathCache, B = __result });
+            Put(KeyFor(__instance, 2, targetPosition, maxDistance), new Entry { Until = Time.time + PathCache, B = __result });
         }
 
         /// <summary>
@@ -246,7 +246,7 @@ namespace MegaBugFixes
             __state = 0L;
             if (!Core.PVentress.Value || !IsVentress(__instance)) return true;
             Entry e;
-            if (Hit(K(__instance, 3, targetPosition, __1, __2), out e))
+            if (Hit(KeyFor(__instance, 3, targetPosition, __1, __2), out e))
             {
                 __result = e.B; Saved("sv_HasValidPath"); return false;
             }
@@ -257,7 +257,7 @@ namespace MegaBugFixes
         {
             if (__state == 0L) return;
             Stop("sv_HasValidPath", __state);
-            Put(K(__instance, 3, targetPosition, __1, __2), new Entry { Until = Time.time + PathCache, B = __result });
+            Put(KeyFor(__instance, 3, targetPosition, __1, __2), new Entry { Until = Time.time + PathCache, B = __result });
         }
 
         private static bool ClosestPre(FairyAICore __instance, Vector3 targetPosition, ref Vector3 result, ref bool __result, out long __state)
@@ -265,7 +265,7 @@ namespace MegaBugFixes
             __state = 0L;
             if (!Core.PVentress.Value || !IsVentress(__instance)) return true;
             Entry e;
-            if (Hit(K(__instance, 4, targetPosition), out e))
+            if (Hit(KeyFor(__instance, 4, targetPosition), out e))
             {
                 // Both the by-ref position and the bool return are restored from the entry.
                 result = e.V; __result = e.B; Saved("FindClosestNavigablePosition"); return false;
@@ -278,7 +278,7 @@ namespace MegaBugFixes
             if (__state == 0L) return;
             Stop("FindClosestNavigablePosition", __state);
             // V is stored whatever __result is, and a hit restores both together.
-            Put(K(__instance, 4, targetPosition), new Entry { Until = Time.time + PathCache, B = __result, V = result });
+            Put(KeyFor(__instance, 4, targetPosition), new Entry { Until = Time.time + PathCache, B = __result, V = result });
         }
 
         /// <summary>
@@ -310,7 +310,7 @@ namespace MegaBugFixes
             __state = 0L;
             if (!Core.PVentress.Value) return true;
             Entry e;
-            if (Hit(K(__instance, 5, nearPos), out e) && e.Vent != null)
+            if (Hit(KeyFor(__instance, 5, nearPos), out e) && e.Vent != null)
             {
                 __result = e.Vent; Saved("FindNearestVent"); return false;
             }
@@ -324,7 +324,7 @@ namespace MegaBugFixes
             Stop("FindNearestVent", __state);
             // A null result is never stored, so when no vent is found the lookup runs again on
             // every call.
-            if (__result != null) Put(K(__instance, 5, nearPos), new Entry { Until = Time.time + VentCache, Vent = __result });
+            if (__result != null) Put(KeyFor(__instance, 5, nearPos), new Entry { Until = Time.time + VentCache, Vent = __result });
         }
 
         private static bool VentElPre(FFVentressAI __instance, Vector3 nearPos, float __1, ref FFVent __result, out long __state)
@@ -332,7 +332,7 @@ namespace MegaBugFixes
             __state = 0L;
             if (!Core.PVentress.Value) return true;
             Entry e;
-            if (Hit(K(__instance, 6, nearPos, __1), out e) && e.Vent != null)
+            if (Hit(KeyFor(__instance, 6, nearPos, __1), out e) && e.Vent != null)
             {
                 __result = e.Vent; Saved("FindNearestVentByElevation"); return false;
             }
@@ -346,7 +346,7 @@ namespace MegaBugFixes
             Stop("FindNearestVentByElevation", __state);
             // Same as VentPost, under kind 6 so results by elevation stay apart from plain
             // nearest-vent results, and keyed with the elevation argument __1.
-            if (__result != null) Put(K(__instance, 6, nearPos, __1), new Entry { Until = Time.time + VentCache, Vent = __result });
+            if (__result != null) Put(KeyFor(__instance, 6, nearPos, __1), new Entry { Until = Time.time + VentCache, Vent = __result });
         }
 
         private static void TickPre(out long __state) { __state = Start(); }
